@@ -39,7 +39,7 @@ namespace WEBSetupKB.Tests
                     var ex = Assert.Throws<WebException>(() => client.DownloadString(url));
                     string log = WebClientEx.LogError(ex);
                     Assert.Contains("ProtocolError", log);
-                    Assert.Contains("407", log);
+                    Assert.Contains("407 Proxy Authentication Required", log);
                 }
             }
         }
