@@ -163,10 +163,12 @@ namespace WEBSetupKB
                                 bat.AppendLine("timeout /t 5");
                                 bat.AppendLine("GOTO LOOP");
                                 bat.AppendLine(":FIN");
-                                bat.AppendLine("cd %DIR%");
+                                bat.AppendLine("cd /d %DIR%");
                                 bat.AppendLine("DEL /F /S /Q /A %EXE%");
                                 bat.AppendLine("del \"%~f0\"");//полностью себя удаляем (~f-Only drive and path)
-                                var fileBat = Path.GetTempFileName() + ".bat";
+                                var fileTmp = Path.GetTempFileName();
+                                var fileBat = fileTmp + ".bat";
+                                File.Delete(fileTmp);
 
                                 File.WriteAllText(fileBat, bat.ToString());
 

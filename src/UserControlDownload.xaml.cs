@@ -113,7 +113,7 @@ namespace WEBSetupKB
 
         private void BtnDownloadCrystalReports_Click(object sender, RoutedEventArgs e)
         {
-            _queryInstall.Add(_crystalReportsName);
+            lock (_queryInstall) _queryInstall.Add(_crystalReportsName);
             btnDownloadCrystalReports.Visibility = Visibility.Hidden;
             btnBack.Visibility = Visibility.Hidden;
 
@@ -123,7 +123,7 @@ namespace WEBSetupKB
 
         private void BtnDownloadRutoken_Click(object sender, RoutedEventArgs e)
         {
-            _queryInstall.Add(_rutokenName);
+            lock (_queryInstall) _queryInstall.Add(_rutokenName);
             btnDownloadRutoken.Visibility = Visibility.Hidden;
             btnBack.Visibility = Visibility.Hidden;
 
@@ -170,6 +170,12 @@ namespace WEBSetupKB
             component.progressBar.Value = 0;
             var filename = component.Filename;
             var usertoken = component.UserToken;
+            if (e.Error != null)
+            {
+                //недокачанный файл не запускаем
+                File.Delete(filename);
+                MessageBox.Show("Произошла ошибка при связи с банком: " + Environment.NewLine + e.Error.Message, "Внимание!", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
 
             //exe
             var th = new Thread(() =>
@@ -198,13 +204,23 @@ namespace WEBSetupKB
                 //update
                 if (File.Exists(filename))
                 {
-                    var proc = Process.Start(filename);
-                    proc.WaitForExit();
-                    Thread.Sleep(1000);
+                    try
+                    {
+                        using (var proc = Process.Start(filename))
+                        {
+                            proc.WaitForExit();
+                        }
+                        Thread.Sleep(1000);
+                    }
+                    catch (Win32Exception ex)
+                    {
+                        //отказ от повышения прав или файл не запускается
+                        Dispatcher.Invoke(new Action(() => MessageBox.Show("Не удалось запустить установку " + usertoken + ": " + ex.Message, "Внимание!", MessageBoxButton.OK, MessageBoxImage.Error)));
+                    }
                 }
                 isInstalling = false;
 
-                _queryInstall.Remove(usertoken);
+                lock (_queryInstall) _queryInstall.Remove(usertoken);
             }
 
             //обновление главного окна

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
 using Microsoft.Win32;
 
 namespace WEBSetupKB
@@ -35,7 +36,14 @@ namespace WEBSetupKB
 
         private void btnRepair_Click(object sender, RoutedEventArgs e)
         {
-            Repair();
+            try
+            {
+                Repair();
+            }
+            catch (WebException ex)
+            {
+                MessageBox.Show("Произошла ошибка при связи с банком: " + Environment.NewLine + WebClientEx.LogError(ex), "Внимание!", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         public void Repair()
@@ -104,6 +112,7 @@ namespace WEBSetupKB
             pr.StartInfo.WorkingDirectory = pathKB;
             pr.Start();
             pr.WaitForExit();
+            pr.Dispose();
 
             UserControlFinish uc = (UserControlFinish)win.ucList.Find(x => x.Name == "ucFinish");
             uc.tbInfo.Text = "Система Клиент-Банк АО \"TELROTO\" успешно восстановлена.";
