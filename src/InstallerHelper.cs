@@ -18,8 +18,7 @@ namespace WEBSetupKB
         private static string GetKeyReestr(bool full)
         {
             string result = "";
-            var reOperationSystem = Environment.Is64BitOperatingSystem;
-            if (reOperationSystem)
+            if (Environment.Is64BitOperatingSystem)
             {
                 result = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + (full ? GuidClientBank : "");
             }
@@ -38,11 +37,11 @@ namespace WEBSetupKB
         {
             get
             {
-                using (var reOperation = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), false))
+                using (var key = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), false))
                 {
-                    if (reOperation != null)
+                    if (key != null)
                     {
-                        if (reOperation.GetValue("InstallLocation") != null)
+                        if (key.GetValue("InstallLocation") != null)
                         {
                             //с версии 4.3 (installer)
                             return true;
@@ -62,11 +61,11 @@ namespace WEBSetupKB
 
         public static string GetIntallLocation()
         {
-            using (var reOperation = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), true))
+            using (var key = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), true))
             {
-                if (reOperation != null)
+                if (key != null)
                 {
-                    var tmp = reOperation.GetValue("InstallLocation");
+                    var tmp = key.GetValue("InstallLocation");
                     if (tmp != null)
                     {
                         var strTmp = tmp.ToString();
@@ -97,11 +96,11 @@ namespace WEBSetupKB
                     process.Kill();
             }
 
-            using (var reOperation = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), true))
+            using (var key = Registry.LocalMachine.OpenSubKey(GetKeyReestr(true), true))
             {
-                if (reOperation != null)
+                if (key != null)
                 {
-                    var dirInstall = Convert.ToString(reOperation.GetValue("InstallLocation"));
+                    var dirInstall = Convert.ToString(key.GetValue("InstallLocation"));
                     if (string.IsNullOrEmpty(dirInstall))
                     {
                         Process.Start("msiexec.exe", "/x " + GuidClientBank).WaitForExit();
