@@ -61,8 +61,8 @@ namespace WEBSetupKB
             {
                 if (win.proxy == null)
                 {
-                    string error = "";
-                    if (!WebClientEx.CheckNeedProxy(out error, win.IsManualProxy))
+                    string addressProxy = "";
+                    if (!WebClientEx.CheckNeedProxy(out addressProxy, win.IsManualProxy))
                     {
                         using (WebClientEx client = new WebClientEx("https://update.calnonex.example", WebClientEx.TypeAuth.WindowsAuth, "", ""))
                         {
@@ -72,7 +72,7 @@ namespace WEBSetupKB
                     else
                     {
                         UserControlProxySettings ucProxySettings = (UserControlProxySettings)win.ucList.Find(x => x.Name == "ucProxySettings");
-                        ucProxySettings.addressProxy = error;
+                        ucProxySettings.addressProxy = addressProxy;
                         win.StackPanelLoadUC(ucProxySettings, MainWindow.Navigate.RightToLeft);
                         return;
                     }
