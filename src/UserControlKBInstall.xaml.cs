@@ -266,21 +266,21 @@ namespace WEBSetupKB
                         error = "Нет доступа к сайту https://www.calnonex.example";
                         return;
                     }
-                    string guidDir = System.IO.Path.Combine(tbInstallDir.Text, "DB");
-                    if (!Directory.Exists(guidDir))
+                    string dbDir = System.IO.Path.Combine(tbInstallDir.Text, "DB");
+                    if (!Directory.Exists(dbDir))
                     {
-                        Directory.CreateDirectory(guidDir);
+                        Directory.CreateDirectory(dbDir);
                     }
 
                     using (MemoryStream str = new MemoryStream(response))
                     {
-                        ZipHelper.UnzipFromStream(str, guidDir);
+                        ZipHelper.UnzipFromStream(str, dbDir);
                     }
                 }
             }
-            catch (WebException client)
+            catch (WebException ex)
             {
-                error = "Произошла ошибка при связи с банком: " + Environment.NewLine + WebClientEx.LogError(client);
+                error = "Произошла ошибка при связи с банком: " + Environment.NewLine + WebClientEx.LogError(ex);
             }
         }
 
