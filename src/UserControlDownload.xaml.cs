@@ -165,8 +165,7 @@ namespace WEBSetupKB
 
         private void Wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            var comp = (MainWindow.Component)e.UserState;
-            var component = comp;
+            var component = (MainWindow.Component)e.UserState;
             component.progressBar.Value = 0;
             var filename = component.Filename;
             var usertoken = component.UserToken;
